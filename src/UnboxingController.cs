@@ -191,3 +191,5 @@ public class UnboxingController : MonoBehaviour
         OnToyRevealDone();
     }
 }
+
+public enum UnboxingState { Idle, Packaging, BoxInspect, ToyReveal }

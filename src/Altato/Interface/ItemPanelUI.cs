@@ -151,7 +151,7 @@ public class ItemPanelUI : MonoBehaviour
         if (buyButton != null) buyButton.gameObject.SetActive(true);
 
         var d = listing.boxData;
-        if (seriesImage != null) seriesImage.sprite = d.GetSideSprite();
+        if (seriesImage != null) seriesImage.sprite = d.GetSideSprite(0);
         if (tmpTitle != null) tmpTitle.text = d.displayName;
         if (tmpDescription != null) tmpDescription.text = d.description;
         if (tmpPrice != null) tmpPrice.text = $"${d.basePrice:F2}";
@@ -171,7 +171,7 @@ public class ItemPanelUI : MonoBehaviour
         if (selfGroup != null) selfGroup.alpha = hiddenAlpha;
 
         var d = listing.boxData;
-        if (seriesImage != null) seriesImage.sprite = d.GetSideSprite();
+        if (seriesImage != null) seriesImage.sprite = d.GetSideSprite(0);
         if (tmpTitle != null) tmpTitle.text = d.displayName;
         if (tmpDescription != null) tmpDescription.text = "Нет в наличии";
         if (tmpPrice != null) tmpPrice.text = "";

@@ -61,7 +61,7 @@ public class BoxInstance : MonoBehaviour
         if (_waitForReleaseAfterUnboxing)
             return;
 
-        if (UnboxingController.Instance == null || UnboxingController.Instance.CurrentState != UnboxingController.UnboxingState.Idle)
+        if (UnboxingController.Instance == null || UnboxingController.Instance.CurrentState != UnboxingState.Idle)
             return;
 
         if (_mainCam == null)
@@ -96,7 +96,7 @@ public class BoxInstance : MonoBehaviour
         if (BoxData == null || ResolvedToy == null)
             return;
 
-        if (UnboxingController.Instance == null || UnboxingController.Instance.CurrentState != UnboxingController.UnboxingState.Idle)
+        if (UnboxingController.Instance == null || UnboxingController.Instance.CurrentState != UnboxingState.Idle)
             return;
 
         _isOpening = true;
@@ -114,3 +114,5 @@ public class BoxInstance : MonoBehaviour
             _col.enabled = true;
     }
 }
+
+public enum DeliveryQuality { Mint }

@@ -147,7 +147,7 @@ public class ScreenNavigator : MonoBehaviour
     private bool CanMove()
     {
         if (UnboxingController.Instance != null &&
-            UnboxingController.Instance.CurrentState != UnboxingState.None)
+            UnboxingController.Instance.CurrentState != UnboxingState.Idle)
         {
             return false;
         }
@@ -208,7 +208,7 @@ public class ScreenNavigator : MonoBehaviour
                 continue;
 
             bool listed = IsScreenListed(currentScreenID, rule.screenIDs);
-            bool shouldBeActive = rule.mode == VisibilityMode.ShowOnListed ? listed : !listed;
+            bool shouldBeActive = rule.mode == ScreenVisibilityMode.ShowOnListed ? listed : !listed;
 
             ApplyVisibilityToRule(rule, shouldBeActive, instant);
         }

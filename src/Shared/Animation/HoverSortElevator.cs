@@ -38,7 +38,7 @@ public class HoverSortElevator : MonoBehaviour
     {
         if (_mainCam == null) return;
 
-        if (UnboxingController.Instance != null && UnboxingController.Instance.CurrentState != UnboxingController.State.Idle)
+        if (UnboxingController.Instance != null && UnboxingController.Instance.CurrentState != UnboxingState.Idle)
         {
             if (_isHovered) ResetHover();
             return;

@@ -98,7 +98,7 @@ public class CabinetScroller : MonoBehaviour
         }
 
         if (UnboxingController.Instance != null &&
-            UnboxingController.Instance.CurrentState != UnboxingController.State.Idle)
+            UnboxingController.Instance.CurrentState != UnboxingState.Idle)
         {
             return;
         }

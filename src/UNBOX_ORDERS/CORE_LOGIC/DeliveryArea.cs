@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnboxingOrders.Config;
 
 public class DeliveryArea : MonoBehaviour
 {
@@ -489,7 +488,7 @@ public class DeliveryArea : MonoBehaviour
 
     private bool IsUnboxing()
     {
-        return UnboxingController.Instance != null && UnboxingController.Instance.CurrentState != UnboxingState.None;
+        return UnboxingController.Instance != null && UnboxingController.Instance.CurrentState != UnboxingState.Idle;
     }
 
     private bool IsHoveringUpperTiers()

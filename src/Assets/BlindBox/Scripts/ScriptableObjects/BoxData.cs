@@ -86,3 +86,14 @@ public class BoxData : ScriptableObject
         return Mathf.Ceil(p);
     }
 }
+
+public enum BoxSideCount { Two, Four }
+
+public enum OpenMethod { Clicks, SplineCut }
+
+[System.Serializable]
+public class BoxSide
+{
+    public Sprite sprite;
+    public GameObject prefab;
+}

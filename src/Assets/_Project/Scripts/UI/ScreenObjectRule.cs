@@ -26,3 +26,5 @@ public class ScreenObjectRule
     [Range(0.7f, 1f)]
     public float appearFromScale = 0.96f;
 }
+
+public enum ScreenVisibilityMode { ShowOnListed, HideOnListed }

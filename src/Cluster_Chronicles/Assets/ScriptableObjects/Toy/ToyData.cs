@@ -31,3 +31,5 @@ public class ToyData : ScriptableObject
     [Tooltip("Рассчитывается автоматически от цены коробки. При ручном вводе авторасчет не мешает, пока не нажата кнопка в редакторе.")]
     public float basePrice;
 }
+
+public enum ToyRarity { Common, Rare, Secret }

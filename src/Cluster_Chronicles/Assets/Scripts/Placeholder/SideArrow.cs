@@ -41,3 +41,5 @@ public class SideArrow : MonoBehaviour
             OnClicked?.Invoke();
     }
 }
+
+public enum ArrowDirection { Left, Right, Up, Down }
