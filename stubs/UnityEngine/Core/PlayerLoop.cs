@@ -15,7 +15,7 @@ namespace UnityEngine
 
         public static float StepSeconds { get; set; } = 1f / 60f;
 
-        // One frame: input, Start, Update, coroutines, Invoke, LateUpdate, then end-of-frame destroys and scene loads.
+        // One frame: input, Start, Update, coroutines, Invoke, LateUpdate, then scene loads and end-of-frame destroys.
         public static void RunFrame()
         {
             Time.Advance(StepSeconds);
@@ -43,9 +43,9 @@ namespace UnityEngine
                     Debug.LogError($"Trying to Invoke method: {inv.owner.GetType().Name}.{inv.method} couldn't be called.");
             }
             Broadcast("LateUpdate");
+            SceneManager.RunPendingLoad();
             foreach (var d in s_Destroys.ToArray())
                 if (Time.time >= d.due) { s_Destroys.Remove(d); Object.DestroyNow(d.obj); }
-            SceneManager.RunPendingLoad();
         }
 
         public static void RunSeconds(float s)
