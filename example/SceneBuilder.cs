@@ -382,11 +382,11 @@ public static class SceneBuilder
         shelf.squareTemplate = Pic(go, "SquareTemplate", "shelf_square", 1, 1, 0, -0.1f, 0).gameObject;
         shelf.seriesLabel = WText(go, "SeriesLabel", "", -4.5f, 0.75f);
         shelf.btnAction = SceneBtn(go, "Btn_Collection", "Коллекция", 5.6f, 0.75f, clickFx, "");
-        shelf.btnAction.disableDuringUnboxing = true;
         shelf.actionPriceText = WText(shelf.btnAction.gameObject, "PriceText", "", 0, 0);
         shelf.lineInfoContainer = Obj(go, "LineInfo", 0, 0.75f, -0.1f);
         shelf.infoTMP = WText(shelf.lineInfoContainer, "InfoTMP", "", 0, 0);
         shelf.itemSellButtonTemplate = SceneBtn(go, "ItemSellButton", "", 0, 0, clickFx, "");
+        shelf.itemSellButtonTemplate.disableDuringUnboxing = true;
         WText(shelf.itemSellButtonTemplate.gameObject, "PriceText", "", 0, 0);
         shelf.itemCountTemplate = WText(go, "CountTemplate", "x1", 0, 0);
         return shelf;
