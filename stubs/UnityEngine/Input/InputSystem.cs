@@ -26,7 +26,7 @@ namespace UnityEngine.InputSystem
     {
         internal static readonly List<InputAction> s_Enabled = new List<InputAction>();
         internal readonly InputControl m_Control;
-        int m_PerformedFrame = -1, m_PressedFrame = -1;
+        int m_PerformedFrame = -1;
 
         public string name { get; }
         public InputActionType type { get; }
@@ -64,7 +64,6 @@ namespace UnityEngine.InputSystem
             => enabled && m_Control.Value is TValue v ? v : default;
         public bool IsPressed() => enabled && m_Control.Actuated;
         public bool WasPerformedThisFrame() => m_PerformedFrame == Time.frameCount;
-        public bool WasPressedThisFrame() => m_PressedFrame == Time.frameCount;
 
         // Called when the bound control changed at the start of a frame.
         internal void OnControlChanged()
@@ -76,7 +75,6 @@ namespace UnityEngine.InputSystem
             {
                 if (phase == InputActionPhase.Waiting)
                 {
-                    m_PressedFrame = Time.frameCount;
                     if (!Fire(started, InputActionPhase.Started)) return;
                     Perform();
                 }
@@ -144,8 +142,6 @@ namespace UnityEngine.InputSystem
         public KeyControl this[Key key] => m_Keys[key];
         internal IEnumerable<KeyControl> allKeys => m_Keys.Values;
         public KeyControl escapeKey => m_Keys[Key.Escape];
-        public KeyControl spaceKey => m_Keys[Key.Space];
-        public KeyControl enterKey => m_Keys[Key.Enter];
         public KeyControl upArrowKey => m_Keys[Key.UpArrow];
         public KeyControl downArrowKey => m_Keys[Key.DownArrow];
         public KeyControl leftArrowKey => m_Keys[Key.LeftArrow];
@@ -237,10 +233,7 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : InputControl
     {
         internal bool m_Pressed;
-        int m_PressFrame = -1, m_ReleaseFrame = -1;
         public bool isPressed => m_Pressed;
-        public bool wasPressedThisFrame => m_PressFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => m_ReleaseFrame == Time.frameCount;
         public float ReadValue() => m_Pressed ? 1f : 0f;
         internal override object Value => ReadValue();
         internal override bool Actuated => m_Pressed;
@@ -250,7 +243,6 @@ namespace UnityEngine.InputSystem.Controls
         {
             if (down == m_Pressed) return false;
             m_Pressed = down;
-            if (down) m_PressFrame = Time.frameCount; else m_ReleaseFrame = Time.frameCount;
             changed.Add(this);
             return down;
         }

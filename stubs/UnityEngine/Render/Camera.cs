@@ -5,19 +5,14 @@ namespace UnityEngine
 {
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width; Screen.height = height;
-        }
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public class Camera : Behaviour
     {
         [SerializeField] private bool m_Orthographic = true;
         [SerializeField] private float m_OrthographicSize = 5f;
-        [SerializeField] private Color m_BackgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
 
         // The first enabled camera on an active object tagged "MainCamera".
         public static Camera main
@@ -32,7 +27,6 @@ namespace UnityEngine
 
         public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
         public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
-        public Color backgroundColor { get => m_BackgroundColor; set => m_BackgroundColor = value; }
         public float aspect => (float)Screen.width / Screen.height;
 
         // Screen pixels (0,0 bottom-left), z = distance in front of the camera. Orthographic projection;

@@ -7,14 +7,12 @@ namespace UnityEngine
     {
         [SerializeField] private bool m_Enabled = true;
         [SerializeField] private int m_SortingOrder, m_SortingLayerID;
-        [SerializeField] private string m_SortingLayerName = "Default";
         [SerializeField] private Material m_Material;
         [NonSerialized] private bool m_OwnMaterial;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
         public int sortingLayerID { get => m_SortingLayerID; set => m_SortingLayerID = value; }
-        public string sortingLayerName { get => m_SortingLayerName; set => m_SortingLayerName = value; }
         public Material sharedMaterial { get => m_Material; set { m_Material = value; m_OwnMaterial = false; } }
         // As in Unity: reading material gives this renderer its own copy of the shared one.
         public Material material
@@ -59,24 +57,15 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         [SerializeField] private Vector3[] m_Positions = new Vector3[0];
-        [SerializeField] private float m_StartWidth = 0.1f, m_EndWidth = 0.1f, m_WidthMultiplier = 1f;
+        [SerializeField] private float m_StartWidth = 0.1f, m_EndWidth = 0.1f;
         [SerializeField] private Color m_StartColor = Color.white, m_EndColor = Color.white;
         [SerializeField] private bool m_Loop, m_UseWorldSpace = true;
         [SerializeField] private LineTextureMode m_TextureMode;
 
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
-        public void SetPosition(int index, Vector3 p) => m_Positions[index] = p;
-        public Vector3 GetPosition(int index) => m_Positions[index];
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, m_Positions, Math.Min(positions.Length, m_Positions.Length));
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
-        }
         public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
         public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
-        public float widthMultiplier { get => m_WidthMultiplier; set => m_WidthMultiplier = value; }
         public Color startColor { get => m_StartColor; set => m_StartColor = value; }
         public Color endColor { get => m_EndColor; set => m_EndColor = value; }
         public bool loop { get => m_Loop; set => m_Loop = value; }

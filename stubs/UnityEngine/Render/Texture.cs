@@ -31,22 +31,12 @@ namespace UnityEngine
             m_Pixels = new Color[width * height];
         }
 
-        public Color GetPixel(int x, int y) => m_Pixels[Index(x, y)];
-        public void SetPixel(int x, int y, Color c) => m_Pixels[Index(x, y)] = c;
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels: array size must be width * height");
             Array.Copy(colors, m_Pixels, colors.Length);
         }
         public void Apply() { }
-
-        private int Index(int x, int y)
-        {
-            x = wrapMode == TextureWrapMode.Repeat ? ((x % width) + width) % width : Math.Clamp(x, 0, width - 1);
-            y = wrapMode == TextureWrapMode.Repeat ? ((y % height) + height) % height : Math.Clamp(y, 0, height - 1);
-            return y * width + x;
-        }
     }
 
     public class RenderTexture : Texture

@@ -1,7 +1,6 @@
 // Stand-in for Unity (not Unity's code): Canvas, CanvasRenderer, CanvasGroup, fonts and text enums (nothing is drawn). See README.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
@@ -10,10 +9,8 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
-        [SerializeField] private RenderMode m_RenderMode;
         [SerializeField] private int m_SortingOrder;
 
-        public RenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
     }
 

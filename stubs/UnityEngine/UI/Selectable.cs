@@ -32,15 +32,6 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
 
-        // Interactable itself and not under a CanvasGroup that forbids interaction.
-        public bool IsInteractable()
-        {
-            if (!m_Interactable) return false;
-            for (Transform t = transform; t != null; t = t.parent)
-                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                    if (g.enabled && !g.interactable) return false;
-            return true;
-        }
     }
 
     public class Button : Selectable
