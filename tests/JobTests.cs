@@ -179,6 +179,8 @@ public class JobTests : IDisposable
     {
         Begin();
         ToPc();
+        Image card = Find("ItemPanel_CatBox").GetComponent<Image>();
+        Color cardColor = card.color;
         Host.Button("ItemPanel_CatBox/Buy_Button");
         Assert.Equal(90f, Inv.Balance);
         Assert.Equal(1, Inv.TotalOrders);
@@ -188,7 +190,19 @@ public class JobTests : IDisposable
         Assert.Single(Parcels());
         Assert.Equal(new Vector2(-4.5f, -3f), (Vector2)Parcels()[0].transform.position);
 
-        for (int i = 0; i < 4; i++) Buy();                                                  // the pile is full now
+        Host.Button("ItemPanel_CatBox/Buy_Button");                                        // the shop hides mid-sweep
+        ToRoom();
+        Host.Wait(1.5f);
+        Assert.Equal(2, Parcels().Length);
+        ToPc();
+        Assert.False(card.transform.Find("BuyOverlay").gameObject.activeSelf);
+        Assert.Equal(cardColor, card.color);
+        Image toyImage = Find("ItemPanel_CatBox").transform.Find("SeriesImage/ToyImage").GetComponent<Image>();
+        string shownToy = toyImage.sprite?.name;
+        Host.Wait(3f);
+        Assert.NotEqual(shownToy, toyImage.sprite?.name);                                   // the toy picture cycles again
+
+        for (int i = 0; i < 3; i++) Buy();                                                  // the pile is full now
         Assert.Equal(50f, Inv.Balance);
         Assert.Equal("", Buy());
         Assert.Equal(50f, Inv.Balance);
@@ -282,6 +296,7 @@ public class JobTests : IDisposable
         Assert.Equal(UnboxingState.BoxInspect, State);
         Assert.Contains("Упаковка разрезана, касаний: 2", Log);
         Assert.Contains("SFX_2D: cut_damaged", Log);
+        Assert.Contains(": catbox_front_damaged at", Host.Show());                         // the damaged side at once
         float balance = Inv.Balance;
         Host.Click("Btn_Sell"); Host.Click("Btn_Stash");                                    // blocked when damaged
         Host.Wait(0.5f);
@@ -401,7 +416,8 @@ public class JobTests : IDisposable
     {
         Begin();
         Transform container = Find("ShelfContainer").transform;
-        float top = container.localPosition.y;
+        Transform wall = Find("Cabinet").transform.Find("Background");
+        float top = container.localPosition.y, wallTop = wall.localPosition.y;
         for (int i = 0; i < 5; i++) Host.Scroll(-1f);                                       // MainRoom: no scrolling
         Assert.Equal(top, container.localPosition.y);
 
@@ -409,6 +425,7 @@ public class JobTests : IDisposable
         Host.Scroll(-1f);
         float max = container.localPosition.y;
         Assert.InRange(max - top, 0.5f, 3f);                                                // up to the lowest shelf
+        Assert.Equal(wallTop + max - top, wall.localPosition.y, 3);                         // the wall rides along
         for (int i = 0; i < 20; i++) Host.Scroll(-1f);
         Assert.Equal(max, container.localPosition.y);                                       // bounded below
         Host.Hold("down", 5f);

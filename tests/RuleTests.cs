@@ -565,7 +565,7 @@ public class RuleTests : IDisposable
     [Theory]
     [InlineData("A k N;B k N", "A")]             // the key is showing: dropped
     [InlineData("A a N;B k N;C k N", "A,B")]     // the key is waiting: dropped
-    [InlineData("A - N;B - C", "B")]             // higher priority replaces at once
+    [InlineData("N - N;T - T;C - C", "C,T,N")]   // higher priority replaces at once; the displaced line waits first
     [InlineData("A - T;B - N!", "B")]            // interrupt replaces at once
     [InlineData("A - T;B - N", "A,B")]           // otherwise it waits its turn
     [InlineData("A - C;N - N;T - T", "A,T,N")]   // and waits ahead of lower priorities
@@ -617,6 +617,26 @@ public class RuleTests : IDisposable
         string log = Log(() => HeroSubtitleSystem.Show("hello"));
         Assert.Contains("[Warning]", log);
         Assert.Contains("hello", log);
+    }
+
+    // ─── ToyRevealLayer: the hero's line on a revealed toy ───
+
+    [Theory]
+    [InlineData("b", true)]      // the toy the collection still lacks
+    [InlineData("a,b", false)]   // a repeat in a collection already complete
+    public void RevealedToyGetsACompletionLineOnlyWhenItIsTheMissingOne(string owned, bool completion)
+    {
+        Inventory();
+        Subtitles();
+        var s = Series("S", "a", "b");
+        foreach (var id in owned.Split(',')) PlayerInventory.Instance.AddToy(s.toys.First(t => t.idInSeries == id));
+        var layer = Add<ToyRevealLayer>("Reveal");
+        layer.repeatedCommentChanceDivisor = 1;
+        layer.Begin(s.toys[0]);
+        string log = Log(() => layer.AnimateReveal(null));
+        var lines = typeof(ToyRevealLayer).GetFields().Where(f => f.Name.StartsWith("collectionCompleteLine")).Select(f => (string)f.GetValue(layer));
+        Assert.Contains("[HeroSubtitleSystem] ", log);
+        Assert.Equal(completion, lines.Any(l => log.Contains("[HeroSubtitleSystem] " + l)));
     }
 
     // ─── HiddenObjectGameRule: the packaging cut ───
@@ -674,7 +694,7 @@ public class RuleTests : IDisposable
     [Theory]
     [InlineData(2, -1.5f, 0f, 1.5f, 0f, -1.5f, 0f)]               // in and out twice: each entry is a hit
     [InlineData(1, -1.5f, 0f, 0f, 0f, 0.3f, 0.3f, -0.3f, 0.2f)]   // moving about inside adds none
-    [InlineData(0, 0f, 0f, 0.3f, 0.3f, -1.5f, 0f)]                // pressed on the box: leaving it is no hit
+    [InlineData(1, 0f, 0f, 0.3f, 0.3f, -1.5f, 0f)]                // pressed on the box: one hit, leaving it none
     public void EachEntryOfTheBladeIntoTheBoxCountsOneHit(int hits, params float[] xy)
     {
         Cam();

@@ -59,6 +59,7 @@ public class ItemPanelUI : MonoBehaviour
     private bool isAnimating;
     private GameObject spawnedLockedObject;
     private Action pendingDelivery;
+    private Color buyBaseColor;
     private bool isShuttingDown;
     private Coroutine showcaseRoutine;
     private int showcaseIndex;
@@ -221,7 +222,7 @@ public class ItemPanelUI : MonoBehaviour
     {
         isAnimating = true;
         pendingDelivery = onComplete;
-        Color baseColor = panelBg != null ? panelBg.color : companyColor;
+        Color baseColor = buyBaseColor = panelBg != null ? panelBg.color : companyColor;
         Color flashColor = Color.Lerp(baseColor, Color.white, 0.45f);
 
         if (buyOverlay != null)
@@ -241,12 +242,18 @@ public class ItemPanelUI : MonoBehaviour
             yield return null;
         }
 
+        CompleteBuy();
+    }
+
+    // Конец покупки: оверлей скрыт, цвет карточки возвращён, доставка передана дальше.
+    private void CompleteBuy()
+    {
         if (buyOverlay != null)
         {
             buyOverlay.fillAmount = 0f;
             buyOverlay.gameObject.SetActive(false);
         }
-        if (panelBg != null) panelBg.color = baseColor;
+        if (panelBg != null) panelBg.color = buyBaseColor;
 
         isAnimating = false;
         var delivery = pendingDelivery;
@@ -440,11 +447,20 @@ public class ItemPanelUI : MonoBehaviour
         StopShowcaseRoutine();
     }
 
-    // При отключении панели корутины останавливаются; при выходе из игры доставка отбрасывается.
+    // При включении панели с её листингом фигурка снова циклично меняется.
+    private void OnEnable()
+    {
+        if (listing != null) RefreshSeriesToyShowcase(!listing.isCurrentlyHidden || showToyInHiddenState);
+    }
+
+    // При отключении панели корутины останавливаются; при выходе из игры доставка отбрасывается,
+    // иначе покупка завершается сразу.
     private void OnDisable()
     {
         if (isShuttingDown)
             pendingDelivery = null;
+        else if (isAnimating)
+            CompleteBuy();
         isAnimating = false;
         StopShowcaseRoutine();
     }

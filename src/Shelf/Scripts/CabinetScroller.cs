@@ -413,7 +413,7 @@ public class CabinetScroller : MonoBehaviour
         float deltaY = shelfContainer.localPosition.y - _initialShelfContainerLocalPos.y;
 
         Vector3 pos = backgroundFollowTarget.localPosition;
-        pos.y = _initialBackgroundLocalPos.y - deltaY;
+        pos.y = _initialBackgroundLocalPos.y + deltaY;
         backgroundFollowTarget.localPosition = pos;
     }
 }

@@ -301,6 +301,7 @@ public class BoxInspectLayer : MonoBehaviour
     {
         _damaged = damaged;
         _scriptsEnabled = true;
+        RefreshSide(CurrentSideIndex); // повреждённый бокс сразу показывает повреждённую сторону
         EnableScriptsOnCurrentSide();
 
         bool fourSided = _boxData != null && _boxData.sideCount == BoxSideCount.Four;

@@ -118,6 +118,8 @@ public class HiddenObjectGameRule : MonoBehaviour
         _bladeDown = true;
         _lastBladePoint = PointerWorld();
         _bladeInside = IsInsideHiddenObject(_lastBladePoint);
+        // Штрих, начатый на коробке, — одно касание, как и заход на неё.
+        if (_bladeInside) Debug.Log($"[HiddenObjectGameRule] Касание коробки: {++currentHitCount}");
     }
 
     private void OnCutCanceled(InputAction.CallbackContext ctx)

@@ -9,6 +9,7 @@ public enum HeroSubtitlePriority { Normal, Tech, Critical }
 ///   - duration <= 0 — время чтения по длине текста;
 ///   - строка с ключом, который уже показан или ждёт очереди, отбрасывается;
 ///   - более высокий приоритет или interrupt заменяет текущую строку сразу, иначе строка ждёт очереди;
+///     вытесненная приоритетом строка ждёт в начале очереди;
 ///   - typewriter — текст печатается по буквам.
 /// </summary>
 public class HeroSubtitleSystem : MonoBehaviour
@@ -87,6 +88,8 @@ public class HeroSubtitleSystem : MonoBehaviour
 
         if (_current == null || interrupt || priority > _current.priority)
         {
+            // Строка, вытесненная приоритетом (не interrupt), возвращается в начало очереди.
+            if (_current != null && !interrupt) _queue.Insert(0, _current);
             Display(line);
             return;
         }

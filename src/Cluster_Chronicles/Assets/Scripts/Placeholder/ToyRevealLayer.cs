@@ -357,6 +357,12 @@ public class ToyRevealLayer : MonoBehaviour
             return false;
         }
 
+        // Повтор уже собранной фигурки коллекцию не завершает.
+        if (PlayerInventory.Instance.GetToyCount(_toy) > 0)
+        {
+            return false;
+        }
+
         SeriesData series = _toy.series;
         if (series.toys == null || series.toys.Length == 0)
         {
