@@ -169,7 +169,19 @@ public static class Host
             lines.Add("text " + PathOf(t.transform) + ": " + Flat(t.text));
         foreach (SpriteRenderer r in Object.FindObjectsByType<SpriteRenderer>(FindObjectsSortMode.None))
             if (r.enabled && r.sprite != null)
-                lines.Add("sprite " + PathOf(r.transform) + ": " + r.sprite.name + " at " + Pos(r.transform.position));
+                lines.Add("sprite " + PathOf(r.transform) + ": " + r.sprite.name + " at " + Pos(r.transform.position) + Look(r));
+        foreach (Image i in Object.FindObjectsByType<Image>(FindObjectsSortMode.None))
+            if (i.sprite != null)
+                lines.Add("image " + PathOf(i.transform) + ": " + i.sprite.name
+                    + (i.type == Image.Type.Filled && i.fillAmount < 1f ? " fill " + Num(i.fillAmount) : ""));
+        foreach (Slider s in Object.FindObjectsByType<Slider>(FindObjectsSortMode.None))
+            lines.Add("slider " + PathOf(s.transform) + ": " + Num(s.value) + " of " + Num(s.maxValue));
+        foreach (LineRenderer l in Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None))
+            if (l.enabled)
+                lines.Add("line " + PathOf(l.transform) + ": " + l.positionCount + " points");
+        foreach (ParticleSystem ps in Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None))
+            if (ps.isPlaying)
+                lines.Add("particles " + PathOf(ps.transform) + ": playing at " + Pos(ps.transform.position));
         foreach (Button b in Object.FindObjectsByType<Button>(FindObjectsSortMode.None))
             lines.Add("button " + PathOf(b.transform) + ": " + (Blocked(b) ?? "interactable"));
         Camera cam = Camera.main;
@@ -269,6 +281,20 @@ public static class Host
 
     private static bool Num(string s, out float value) =>
         float.TryParse(s, NumberStyles.Float, Inv, out value);
+
+    // A sprite's colour when not white, its scale when not one, its z rotation when not zero.
+    private static string Look(SpriteRenderer r)
+    {
+        Color c = r.color;
+        Vector3 scale = r.transform.localScale;
+        float angle = r.transform.eulerAngles.z;
+        if (angle > 180f) angle -= 360f;
+        return (c != Color.white ? " colour (" + Num(c.r) + ", " + Num(c.g) + ", " + Num(c.b) + ", " + Num(c.a) + ")" : "")
+            + (scale != Vector3.one ? " scale " + Pos(scale) : "")
+            + (Mathf.Abs(angle) >= 0.005f ? " rotation " + Num(angle) : "");
+    }
+
+    private static string Num(float v) => v.ToString("0.00", Inv);
 
     private static string Pos(Vector3 p) => "(" + p.x.ToString("0.00", Inv) + ", " + p.y.ToString("0.00", Inv) + ")";
 

@@ -246,6 +246,13 @@ public static class SceneBuilder
         inspect.arrowUp = Arrow(arrows, ArrowDirection.Up, 0, 3.2f);
         inspect.arrowDown = Arrow(arrows, ArrowDirection.Down, 0, -3.2f);
         inspect.stashButton = SceneBtn(inspectGo, "Btn_Stash", "В кладовку", -3.5f, -3.8f, clickFx, "В кладовку");
+        ButtonClickEffect stashFx = inspect.stashButton.GetComponent<ButtonClickEffect>();        // particles placed in the scene
+        stashFx.mode = ButtonClickEffect.EffectMode.Particle;
+        stashFx.particleEffect = Obj(room, "Particles_StashClick", 0, 0, -4).AddComponent<ParticleSystem>();
+        stashFx.particleEffect.gameObject.AddComponent<ParticleSystemRenderer>();
+        ParticleSystem.MainModule stashMain = stashFx.particleEffect.main;
+        stashMain.loop = false;
+        stashMain.playOnAwake = false;
         inspect.sellButton = SceneBtn(inspectGo, "Btn_Sell", "Продать", 3.5f, -3.8f, clickFx, "+$");
         inspect.boxPriceLabel = WText(inspectGo, "BoxPriceLabel", "", 3.5f, -3f);
 

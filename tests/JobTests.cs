@@ -586,7 +586,7 @@ public class JobTests : IDisposable
     {
         Begin();
         Quaternion fan = Find("Fan").transform.rotation;
-        ToPc(); Buy(); Buy(); ToRoom();
+        ToPc(); Buy(); Buy(); Buy(); ToRoom();
         Assert.NotEqual(fan, Find("Fan").transform.rotation);                               // auto-rotate
         BuyAndRevealFromPile();
         Host.Click("Btn_ToShelf");
@@ -614,6 +614,13 @@ public class JobTests : IDisposable
         Assert.Null(Find("ClickEffect_Text(Clone)"));                                       // ...which removes itself
         Assert.Equal(UnboxingState.Idle, State);
         Assert.Equal(collection.blockedColor, look.color);                                  // still incomplete after the unboxing
+
+        Cut();
+        Vector3 stash = Find("Btn_Stash").transform.position;
+        Host.Click("Btn_Stash");
+        ParticleSystem puff = Find("Particles_StashClick").GetComponent<ParticleSystem>();
+        Assert.True(puff.isPlaying);                                                        // particles at the click point
+        Assert.True(Vector2.Distance(stash, puff.transform.position) < 0.05f);
     }
 
     // ─── 18. Singletons and data ───
