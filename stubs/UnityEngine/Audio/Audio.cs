@@ -22,21 +22,19 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         [SerializeField] private AudioClip m_Clip;
-        [SerializeField] private float m_Volume = 1f, m_Pitch = 1f, m_SpatialBlend;
+        [SerializeField] private float m_Volume = 1f, m_SpatialBlend;
         [SerializeField] private bool m_Loop, m_PlayOnAwake = true;
         [NonSerialized] private bool m_Playing;
         [NonSerialized] private float m_StartTime;
 
         public AudioClip clip { get => m_Clip; set => m_Clip = value; }
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
-        public float pitch { get => m_Pitch; set => m_Pitch = value; }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
         public bool loop { get => m_Loop; set => m_Loop = value; }
         public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
 
-        // Sound runs in real time; it ends after the clip's length (scaled by pitch) unless it loops.
-        public bool isPlaying => m_Playing && m_Clip != null &&
-            (m_Loop || Time.unscaledTime - m_StartTime < m_Clip.length / Math.Max(0.01f, Math.Abs(m_Pitch)));
+        // Sound runs in real time; it ends after the clip's length unless it loops.
+        public bool isPlaying => m_Playing && m_Clip != null && (m_Loop || Time.unscaledTime - m_StartTime < m_Clip.length);
 
         public void Play()
         {
@@ -48,7 +46,6 @@ namespace UnityEngine
 
         public void Stop() => m_Playing = false;
 
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null || !isActiveAndEnabled) return;

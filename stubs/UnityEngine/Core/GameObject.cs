@@ -11,7 +11,6 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true, m_KeepOnLoad;
         Transform m_Transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, typeof(Transform)) { }
         public GameObject(string name, params Type[] components) : this(name, typeof(Transform))
         {
@@ -25,9 +24,7 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool CompareTag(string t) => tag == t;
         public Scene scene => new Scene(m_KeepOnLoad ? -1 : SceneManager.GetActiveScene().buildIndex, !m_Destroyed);
 
@@ -73,8 +70,7 @@ namespace UnityEngine
                 return m_Transform;
             }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (r != null && !r.IsAbstract && GetComponent(r) == null) AddComponent(r);
+                if (req.m_Type0 is Type r && !r.IsAbstract && GetComponent(r) == null) AddComponent(r);
             var c = (Component)CreateRaw(type);
             AttachRaw(c);
             c.UpdateState();

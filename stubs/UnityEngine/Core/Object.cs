@@ -69,17 +69,15 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : null;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null, default);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-            => Clone(original, parent, instantiateInWorldSpace, null, default);
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, default);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => Clone(original, null, false, position, rotation);
+            => Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => Clone(original, parent, false, position, rotation);
+            => Clone(original, parent, position, rotation);
 
         // Copy rules: see ENGINE.md ("Instantiate").
-        static T Clone<T>(T original, Transform parent, bool worldStays, Vector3? pos, Quaternion rot) where T : Object
+        static T Clone<T>(T original, Transform parent, Vector3? pos, Quaternion rot) where T : Object
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
@@ -104,8 +102,8 @@ namespace UnityEngine
             }
             else if (parent)
             {
-                if (worldStays) { tr.Attach(parent); tr.position = srcGo.transform.position; tr.rotation = srcGo.transform.rotation; }
-                else { tr.Attach(parent); (tr as RectTransform)?.Reflow(); }
+                tr.Attach(parent);
+                (tr as RectTransform)?.Reflow();
             }
             root.RefreshState();
             return (T)map[original];
@@ -113,7 +111,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name, src.transform.GetType()) { m_ActiveSelf = src.m_ActiveSelf, tag = src.tag, layer = src.layer };
+            var go = new GameObject(src.name, src.transform.GetType()) { m_ActiveSelf = src.m_ActiveSelf, tag = src.tag };
             map[src] = go;
             map[src.transform] = go.transform;
             foreach (var c in src.m_Components)

@@ -13,7 +13,7 @@ namespace UnityEngine
         internal static readonly List<(MonoBehaviour owner, string method, float due)> s_Invokes = new();
         static readonly List<(Object obj, float due)> s_Destroys = new();
 
-        public static float StepSeconds { get; set; } = 1f / 60f;
+        public static float StepSeconds { get; } = 1f / 60f;
 
         // One frame: input, Start, Update, coroutines, Invoke, LateUpdate, then scene loads and end-of-frame destroys.
         public static void RunFrame()
@@ -83,11 +83,6 @@ namespace UnityEngine
             foreach (var c in Components(c => c.m_Started && Messages.Find(c.GetType(), message) != null))
                 if (c.m_Live && !c.m_Destroyed) Messages.Call(c, message);
         }
-
-        internal static void SendToAll(string message)
-        {
-            foreach (var c in Components(c => c.m_Live)) Messages.Call(c, message);
-        }
     }
 
     public static class Time
@@ -97,14 +92,13 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float time => (float)s_Time;
         public static float unscaledTime => (float)s_Unscaled;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float step)
         {
             unscaledDeltaTime = step;
-            deltaTime = step * timeScale;
-            s_Time += (double)step * timeScale;
+            deltaTime = step;
+            s_Time += step;
             s_Unscaled += step;
             frameCount++;
         }
@@ -113,7 +107,6 @@ namespace UnityEngine
         {
             deltaTime = unscaledDeltaTime = 0f;
             s_Time = s_Unscaled = 0;
-            timeScale = 1f;
             frameCount = 0;
         }
     }

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
     public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
 
     public enum Key
@@ -22,22 +22,20 @@ namespace UnityEngine.InputSystem
         internal abstract bool Actuated { get; }
     }
 
-    public class InputAction : IDisposable
+    public class InputAction
     {
         internal static readonly List<InputAction> s_Enabled = new List<InputAction>();
         internal readonly InputControl m_Control;
         int m_PerformedFrame = -1;
 
-        public string name { get; }
         public InputActionType type { get; }
         public InputActionPhase phase { get; private set; }
         public bool enabled => phase != InputActionPhase.Disabled;
 
-        public event Action<CallbackContext> started, performed, canceled;
+        public event Action<CallbackContext> started, canceled;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
-            this.name = name;
             this.type = type;
             if (binding != null && !InputHost.TryGetControl(binding, out m_Control))
                 Debug.LogError($"InputAction '{name}': unknown binding '{binding}'.");
@@ -58,8 +56,6 @@ namespace UnityEngine.InputSystem
             s_Enabled.Remove(this);
         }
 
-        public void Dispose() => Disable();
-
         public TValue ReadValue<TValue>() where TValue : struct
             => enabled && m_Control.Value is TValue v ? v : default;
         public bool IsPressed() => enabled && m_Control.Actuated;
@@ -69,7 +65,6 @@ namespace UnityEngine.InputSystem
         internal void OnControlChanged()
         {
             bool on = m_Control.Actuated;
-            if (type == InputActionType.PassThrough) { Perform(); return; }
             bool button = type == InputActionType.Button || m_Control is ButtonControl;
             if (on)
             {
@@ -89,7 +84,7 @@ namespace UnityEngine.InputSystem
         void Perform()
         {
             m_PerformedFrame = Time.frameCount;
-            Fire(performed, InputActionPhase.Performed);
+            phase = InputActionPhase.Performed;
         }
 
         // Returns false when a callback disabled the action.
@@ -99,22 +94,13 @@ namespace UnityEngine.InputSystem
             if (handlers != null)
                 foreach (Action<CallbackContext> h in handlers.GetInvocationList())
                 {
-                    try { h(new CallbackContext(this, p)); }
+                    try { h(default); }
                     catch (Exception e) { Debug.LogException(e); }
                 }
             return enabled;
         }
 
-        public struct CallbackContext
-        {
-            internal CallbackContext(InputAction action, InputActionPhase phase) { this.action = action; this.phase = phase; }
-            public InputAction action { get; }
-            public InputActionPhase phase { get; }
-            public bool started => phase == InputActionPhase.Started;
-            public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
-            public TValue ReadValue<TValue>() where TValue : struct => action.ReadValue<TValue>();
-        }
+        public struct CallbackContext { }
     }
 
     public class Mouse
@@ -135,17 +121,14 @@ namespace UnityEngine.InputSystem
             foreach (Key k in Enum.GetValues(typeof(Key)))
             {
                 var n = k.ToString();
-                m_Keys[k] = new KeyControl { keyCode = k, path = "<Keyboard>/" + char.ToLowerInvariant(n[0]) + n.Substring(1) };
+                m_Keys[k] = new KeyControl { path = "<Keyboard>/" + char.ToLowerInvariant(n[0]) + n.Substring(1) };
             }
         }
 
         public KeyControl this[Key key] => m_Keys[key];
         internal IEnumerable<KeyControl> allKeys => m_Keys.Values;
-        public KeyControl escapeKey => m_Keys[Key.Escape];
         public KeyControl upArrowKey => m_Keys[Key.UpArrow];
         public KeyControl downArrowKey => m_Keys[Key.DownArrow];
-        public KeyControl leftArrowKey => m_Keys[Key.LeftArrow];
-        public KeyControl rightArrowKey => m_Keys[Key.RightArrow];
     }
 
     // The host is the mouse and the keyboard: state set here is applied at the start of the next frame.
@@ -169,7 +152,6 @@ namespace UnityEngine.InputSystem
                 s_Paths = new Dictionary<string, InputControl>(StringComparer.OrdinalIgnoreCase)
                 {
                     [m.position.path] = m.position, [m.scroll.path] = m.scroll, [m.leftButton.path] = m.leftButton,
-                    ["<Pointer>/position"] = m.position, ["<Pointer>/press"] = m.leftButton,
                 };
                 foreach (var k in Keyboard.current.allKeys) s_Paths[k.path] = k;
             }
@@ -248,10 +230,7 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-    }
+    public class KeyControl : ButtonControl { }
 
     public class Vector2Control : InputControl
     {

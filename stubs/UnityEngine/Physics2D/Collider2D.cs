@@ -94,9 +94,6 @@ namespace UnityEngine
                 m_Paths = p; MarkShapeSet();
             }
         }
-        public Vector2[] points { get => GetPath(0); set => SetPath(0, value); }
-        public Vector2[] GetPath(int index) => (Vector2[])m_Paths[index].points.Clone();
-        public void SetPath(int index, Vector2[] path) => SetPath(index, (IList<Vector2>)path);
         public void SetPath(int index, List<Vector2> path) => SetPath(index, (IList<Vector2>)path);
         private void SetPath(int index, IList<Vector2> path)
         {

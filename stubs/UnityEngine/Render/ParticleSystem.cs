@@ -13,7 +13,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public float constant { get => constantMax; set => constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -45,13 +44,6 @@ namespace UnityEngine
         {
             if (!isPlaying) { m_Playing = true; m_StartTime = Time.time; }
             if (withChildren) foreach (ParticleSystem c in GetComponentsInChildren<ParticleSystem>()) if (c != this) c.Play(false);
-        }
-
-        public void Stop() => Stop(true);
-        public void Stop(bool withChildren)
-        {
-            m_Playing = false;
-            if (withChildren) foreach (ParticleSystem c in GetComponentsInChildren<ParticleSystem>()) if (c != this) c.Stop(false);
         }
 
         protected void OnEnable() { if (m_PlayOnAwake) Play(false); }

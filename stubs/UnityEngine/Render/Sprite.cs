@@ -7,29 +7,21 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        [SerializeField] private Texture2D m_Texture;
         [SerializeField] private Rect m_Rect;
         [SerializeField] private Vector2 m_Pivot; // in pixels from the rect's bottom-left
         [SerializeField] private float m_PixelsPerUnit = 100f;
 
         private Sprite() { }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
         {
             return new Sprite
             {
-                m_Texture = texture,
                 m_Rect = rect,
                 m_Pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 m_PixelsPerUnit = pixelsPerUnit <= 0f ? 100f : pixelsPerUnit
             };
         }
-
-        public Texture2D texture => m_Texture;
-        public Rect rect => m_Rect;
-        public Vector2 pivot => m_Pivot;
-        public float pixelsPerUnit => m_PixelsPerUnit;
 
         // Local units: the rect's size / ppu, placed so that the pivot is at the origin.
         public Bounds bounds

@@ -10,13 +10,9 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        [SerializeField] private int m_Width, m_Height;
         [SerializeField] private TextureWrapMode m_WrapMode;
         [SerializeField] private FilterMode m_FilterMode = FilterMode.Bilinear;
 
-        protected Texture(int width, int height) { m_Width = width; m_Height = height; }
-        public int width => m_Width;
-        public int height => m_Height;
         public TextureWrapMode wrapMode { get => m_WrapMode; set => m_WrapMode = value; }
         public FilterMode filterMode { get => m_FilterMode; set => m_FilterMode = value; }
     }
@@ -26,7 +22,7 @@ namespace UnityEngine
         [SerializeField] private Color[] m_Pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : base(width, height)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             m_Pixels = new Color[width * height];
         }
@@ -41,10 +37,7 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : base(width, height) { }
-        // What the last Graphics.Blit handed to this texture.
-        public Texture blitSource { get; internal set; }
-        public Material blitMaterial { get; internal set; }
+        public RenderTexture(int width, int height, int depth) { }
     }
 
     public class Shader : Object
@@ -60,18 +53,16 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        [SerializeField] private Shader m_Shader;
         [SerializeField] private Texture m_MainTexture;
         [SerializeField] private Vector2 m_MainTextureScale = Vector2.one;
 
-        public Material(Shader shader) { m_Shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Shader shader) { name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
-            name = source.name; m_Shader = source.m_Shader; m_MainTexture = source.m_MainTexture;
+            name = source.name; m_MainTexture = source.m_MainTexture;
             m_MainTextureScale = source.m_MainTextureScale;
         }
 
-        public Shader shader { get => m_Shader; set => m_Shader = value; }
         public Texture mainTexture { get => m_MainTexture; set => m_MainTexture = value; }
         public Vector2 mainTextureScale { get => m_MainTextureScale; set => m_MainTextureScale = value; }
     }
@@ -79,11 +70,6 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, null);
-        public static void Blit(Texture source, RenderTexture dest, Material mat)
-        {
-            if (dest == null) return; // null destination = the screen: nothing to keep
-            dest.blitSource = source;
-            dest.blitMaterial = mat;
-        }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { } // nothing is drawn
     }
 }

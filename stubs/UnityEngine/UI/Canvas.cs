@@ -7,12 +7,7 @@ namespace UnityEngine
     public enum VerticalWrapMode { Truncate, Overflow }
 
     [RequireComponent(typeof(RectTransform))]
-    public class Canvas : Behaviour
-    {
-        [SerializeField] private int m_SortingOrder;
-
-        public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-    }
+    public class Canvas : Behaviour { }
 
     public class CanvasRenderer : Component { }
 
