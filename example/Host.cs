@@ -296,7 +296,7 @@ public static class Host
 
     private static string Num(float v) => v.ToString("0.00", Inv);
 
-    private static string Pos(Vector3 p) => "(" + p.x.ToString("0.00", Inv) + ", " + p.y.ToString("0.00", Inv) + ")";
+    private static string Pos(Vector3 p) => "(" + Num(p.x) + ", " + Num(p.y) + ")";
 
     private static string Flat(string text) => "\"" + (text ?? "").Replace("\r", "").Replace("\n", "\\n") + "\"";
 }

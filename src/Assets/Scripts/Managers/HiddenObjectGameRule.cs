@@ -119,7 +119,7 @@ public class HiddenObjectGameRule : MonoBehaviour
         _lastBladePoint = PointerWorld();
         _bladeInside = IsInsideHiddenObject(_lastBladePoint);
         // Штрих, начатый на коробке, — одно касание, как и заход на неё.
-        if (_bladeInside) Debug.Log($"[HiddenObjectGameRule] Касание коробки: {++currentHitCount}");
+        if (_bladeInside) CountHit();
     }
 
     private void OnCutCanceled(InputAction.CallbackContext ctx)
@@ -150,11 +150,7 @@ public class HiddenObjectGameRule : MonoBehaviour
             Vector2 p = Vector2.Lerp(from, to, (float)s / samples);
 
             bool inside = IsInsideHiddenObject(p);
-            if (inside && !_bladeInside)
-            {
-                currentHitCount++;
-                Debug.Log($"[HiddenObjectGameRule] Касание коробки: {currentHitCount}");
-            }
+            if (inside && !_bladeInside) CountHit();
             _bladeInside = inside;
 
             for (int i = 0; i < _contour.Count; i++)
@@ -164,6 +160,12 @@ public class HiddenObjectGameRule : MonoBehaviour
                 _cutCount++;
             }
         }
+    }
+
+    private void CountHit()
+    {
+        currentHitCount++;
+        Debug.Log($"[HiddenObjectGameRule] Касание коробки: {currentHitCount}");
     }
 
     private void Complete()
