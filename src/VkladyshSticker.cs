@@ -20,6 +20,8 @@ public class VkladyshSticker : MonoBehaviour
     private Camera      _mainCam;
     private Collider2D  _collider;
 
+    private static VkladyshSticker _draggedSticker;
+
     private bool    _isDragging;
     private Vector3 _dragOffset;
 
@@ -53,8 +55,9 @@ public class VkladyshSticker : MonoBehaviour
     private void OnPressStarted(InputAction.CallbackContext ctx)
     {
         Vector2 worldPos = GetCursorWorldPos();
-        if (!_collider.OverlapPoint(worldPos)) return;
+        if (_draggedSticker != null || !_collider.OverlapPoint(worldPos)) return;
 
+        _draggedSticker = this;
         _isDragging = true;
         _dragOffset = transform.position - (Vector3)worldPos;
         _dragOffset.z = 0f;
@@ -63,6 +66,7 @@ public class VkladyshSticker : MonoBehaviour
     private void OnPressCanceled(InputAction.CallbackContext ctx)
     {
         _isDragging = false;
+        if (_draggedSticker == this) _draggedSticker = null;
     }
 
     private void Update()

@@ -387,6 +387,10 @@ public class JobTests : IDisposable
         Assert.Equal("$" + toy.series.toys.Sum(t => t.basePrice).ToString("0"), Find("Btn_Collection").transform.Find("PriceText").GetComponent<TMP_Text>().text);
 
         Host.Click("ToyVisual_" + toy.idInSeries);                                          // select the toy cell
+        SpriteRenderer toyLook = Find("ToyVisual_" + toy.idInSeries).GetComponent<SpriteRenderer>();
+        Host.Click("Square_Box");                                                           // selecting another cell...
+        Assert.Equal(Color.white, toyLook.color);                                           // ...clears the toy's highlight
+        Host.Click("ToyVisual_" + toy.idInSeries);
         Assert.Equal("$" + toy.basePrice.ToString("0"), Find("SellButton_" + toy.idInSeries).GetComponentInChildren<TMP_Text>().text);
         Host.Click("SellButton_" + toy.idInSeries);
         Assert.Equal(80f + toy.basePrice, Inv.Balance);
@@ -588,15 +592,21 @@ public class JobTests : IDisposable
         Quaternion fan = Find("Fan").transform.rotation;
         ToPc(); Buy(); Buy(); Buy(); ToRoom();
         Assert.NotEqual(fan, Find("Fan").transform.rotation);                               // auto-rotate
-        BuyAndRevealFromPile();
+        ToyData toy = BuyAndRevealFromPile();
         Host.Click("Btn_ToShelf");
         Host.Wait(0.3f);
+        ToRoom();
+        Host.Click("ToyVisual_" + toy.idInSeries);
+        SpriteRenderer popup = Find("SellButton_" + toy.idInSeries).GetComponent<SpriteRenderer>();
+        Host.Button("Btn_Left"); Host.Wait(0.6f);
         SceneButton collection = Find("Btn_Collection").GetComponent<SceneButton>();
         SpriteRenderer look = collection.GetComponent<SpriteRenderer>();
         Assert.Equal(collection.blockedColor, look.color);                                  // incomplete: blocked look
 
         Cut();
         Assert.Equal(collection.blockedColor, look.color);
+        Assert.Equal(popup.GetComponent<SceneButton>().blockedColor, popup.color);          // the shelf's sell button is blocked...
+        popup.gameObject.SetActive(false);                                                  // ...and switched off until the unboxing ends
         SceneButton sell = Find("Btn_Sell").GetComponent<SceneButton>();
         Vector3 at = sell.transform.position;
         Host.Move(at.x, at.y);
@@ -614,6 +624,9 @@ public class JobTests : IDisposable
         Assert.Null(Find("ClickEffect_Text(Clone)"));                                       // ...which removes itself
         Assert.Equal(UnboxingState.Idle, State);
         Assert.Equal(collection.blockedColor, look.color);                                  // still incomplete after the unboxing
+        popup.gameObject.SetActive(true);
+        Host.Wait(1.5f);
+        Assert.Equal(Color.white, popup.color);                                             // switched on again, it unblocks after the delay
 
         Cut();
         Vector3 stash = Find("Btn_Stash").transform.position;

@@ -816,4 +816,39 @@ public class RuleTests : IDisposable
         Assert.True(s.view.ContainsPoint(new Vector2(2f, 0f)));
         Assert.False(s.view.ContainsPoint(new Vector2(1.2f, 0f)));
     }
+
+    // ─── ButtonClickEffect and VkladyshSticker ───
+
+    [Fact]
+    public void ClickEffectTextIsRemovedWhenItsButtonIsSwitchedOffMidFlight()
+    {
+        Go("FloatingText", prefabs).AddComponent<TextMeshPro>();
+        var fx = Add<ButtonClickEffect>("Button");
+        fx.effectPrefab = prefabs.Find("FloatingText").gameObject;
+        fx.Play(Vector3.zero);
+        PlayerLoop.RunSeconds(0.3f);
+        var text = UnityEngine.Object.FindAnyObjectByType<TextMeshPro>();
+        Assert.True(text != null);
+        fx.gameObject.SetActive(false);  // a panel closing on the click
+        PlayerLoop.RunSeconds(fx.duration);
+        Assert.True(text == null);
+    }
+
+    [Fact]
+    public void PressOnOverlappingStickersDragsOnlyOne()
+    {
+        Cam();
+        VkladyshSticker Sticker(string id)
+        {
+            var go = Go("Sticker_" + id);
+            go.AddComponent<BoxCollider2D>();
+            var sticker = go.AddComponent<VkladyshSticker>();
+            sticker.Init(new Bounds(Vector3.zero, new Vector3(6f, 6f, 1f)));
+            return sticker;
+        }
+        var stickers = new[] { Sticker("a"), Sticker("b") };
+        Pointer(Vector2.zero); Frame(); Press(true);
+        Drag(new Vector2(1f, 1f));
+        Assert.Single(stickers, st => st.transform.position.x > 0.5f);
+    }
 }

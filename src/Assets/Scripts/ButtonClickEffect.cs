@@ -58,6 +58,7 @@ public class ButtonClickEffect : MonoBehaviour
         if (effectPrefab == null) yield break;
 
         var go = Instantiate(effectPrefab, position, Quaternion.identity);
+        Destroy(go, duration); // убирается и тогда, когда кнопку выключили посреди анимации
         var tmp = go.GetComponent<TMPro.TextMeshPro>();
         if (tmp != null && !string.IsNullOrEmpty(effectText))
             tmp.text = effectText;
@@ -67,7 +68,7 @@ public class ButtonClickEffect : MonoBehaviour
         Color startColor = tmp != null ? tmp.color : Color.white;
 
         float elapsed = 0f;
-        while (elapsed < duration)
+        while (elapsed < duration && go != null)
         {
             float t = elapsed / duration;
             go.transform.position = Vector3.Lerp(startPos, endPos, t);

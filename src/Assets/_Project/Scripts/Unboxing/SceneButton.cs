@@ -81,6 +81,13 @@ public class SceneButton : MonoBehaviour
 
         UnboxingController.OnUnboxingStarted += HandleUnboxingStarted;
         UnboxingController.OnUnboxingEnded   += HandleUnboxingEnded;
+
+        // Пока объект был выключен, события анбоксинга и отложенное включение могли пройти мимо
+        if (disableDuringUnboxing && UnboxingController.Instance != null)
+        {
+            if (UnboxingController.Instance.CurrentState != UnboxingState.Idle) SetBlocked(true);
+            else if (isBlocked) _unblockRoutine = StartCoroutine(UnblockDelayedRoutine());
+        }
     }
 
     private void OnDisable()

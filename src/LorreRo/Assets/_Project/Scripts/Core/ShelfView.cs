@@ -324,8 +324,9 @@ public class ShelfView : MonoBehaviour
     private void ClearSelectedItemVisual()
     {
         if (_selectedCell == null) return;
-        RefreshCellButtonState(_selectedCell);
+        ShelfCell previous = _selectedCell;
         _selectedCell = null;
+        RefreshCellButtonState(previous);
     }
 
     // --- ПОСТРОЕНИЕ РЯДА НА ПОЛКЕ ---
