@@ -86,7 +86,7 @@ public class SceneButton : MonoBehaviour
         if (disableDuringUnboxing && UnboxingController.Instance != null)
         {
             if (UnboxingController.Instance.CurrentState != UnboxingState.Idle) SetBlocked(true);
-            else if (isBlocked) _unblockRoutine = StartCoroutine(UnblockDelayedRoutine());
+            else if (isBlocked) HandleUnboxingEnded();
         }
     }
 
