@@ -817,6 +817,23 @@ public class RuleTests : IDisposable
         Assert.False(s.view.ContainsPoint(new Vector2(1.2f, 0f)));
     }
 
+    [Fact]
+    public void FlaggedButtonBlockedByItsOwnerStaysBlockedWhenSwitchedOffAndOn()
+    {
+        Cam();
+        Add<UnboxingController>("Unboxing");
+        var button = Add<SceneButton>("Button");
+        button.gameObject.AddComponent<SpriteRenderer>();
+        button.gameObject.AddComponent<BoxCollider2D>();
+        button.disableDuringUnboxing = true;
+        Frame();
+        button.SetBlocked(true);  // e.g. an incomplete collection
+        button.gameObject.SetActive(false);
+        button.gameObject.SetActive(true);
+        PlayerLoop.RunSeconds(button.enableDelayAfterUnboxing + 0.5f);
+        Assert.Equal(button.blockedColor, button.GetComponent<SpriteRenderer>().color);
+    }
+
     // ─── ButtonClickEffect and VkladyshSticker ───
 
     [Fact]

@@ -48,6 +48,7 @@ public class SceneButton : MonoBehaviour
     private Vector3 originalScale;
     private ButtonClickEffect clickEffect;
     private Coroutine _unblockRoutine;
+    private bool _blockedByUnboxing;
     private bool _initialized;
 
     private void Awake()
@@ -85,8 +86,8 @@ public class SceneButton : MonoBehaviour
         // Пока объект был выключен, события анбоксинга и отложенное включение могли пройти мимо
         if (disableDuringUnboxing && UnboxingController.Instance != null)
         {
-            if (UnboxingController.Instance.CurrentState != UnboxingState.Idle) SetBlocked(true);
-            else if (isBlocked) HandleUnboxingEnded();
+            if (UnboxingController.Instance.CurrentState != UnboxingState.Idle) HandleUnboxingStarted(null);
+            else if (_blockedByUnboxing) HandleUnboxingEnded();
         }
     }
 
@@ -149,6 +150,7 @@ public class SceneButton : MonoBehaviour
             _unblockRoutine = null;
         }
 
+        _blockedByUnboxing = true;
         SetBlocked(true);
     }
 
@@ -162,6 +164,7 @@ public class SceneButton : MonoBehaviour
     {
         yield return new WaitForSeconds(enableDelayAfterUnboxing);
         SetBlocked(false);
+        _blockedByUnboxing = false;
         _unblockRoutine = null;
     }
 
