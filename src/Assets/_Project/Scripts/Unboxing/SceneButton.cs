@@ -84,7 +84,7 @@ public class SceneButton : MonoBehaviour
         UnboxingController.OnUnboxingEnded   += HandleUnboxingEnded;
 
         // Пока объект был выключен, события анбоксинга и отложенное включение могли пройти мимо
-        if (disableDuringUnboxing && UnboxingController.Instance != null)
+        if (UnboxingController.Instance != null)
         {
             if (UnboxingController.Instance.CurrentState != UnboxingState.Idle) HandleUnboxingStarted(null);
             else if (_blockedByUnboxing) HandleUnboxingEnded();
